@@ -105,6 +105,14 @@ namespace tests
             return done();
         }
 
+        /// <summary>
+        /// Wait at most a minute for the mark that a started program leaves in the install folder
+        /// </summary>
+        public bool Ran(string program)
+        {
+            return Until(() => File.Exists(In(program + ".ran")));
+        }
+
         public void Dispose()
         {
             foreach (Process process in new[] { watcher, portal }.Where(p => p != null && !p.HasExited))

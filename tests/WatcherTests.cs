@@ -19,7 +19,7 @@ namespace tests
                 install.List("valrovan-watch.exe", "9.0.0.0", "fetched.exe", "1.0.0.9");
                 install.Start();
 
-                Assert.True(Install.Until(() => File.Exists(install.In("fetched.exe.ran"))), install.Log);
+                Assert.True(install.Ran("fetched.exe"), install.Log);
                 Assert.Contains("####################################", install.Log);
                 Assert.Contains("valrovan-watch started", install.Log);
                 Assert.Contains(" 1.0.0.0", install.Log);
@@ -43,7 +43,7 @@ namespace tests
                 install.List("stale.exe", "1.0.0.10", "blank.exe", "1.0.0.9", "fresh.exe", "1.0.0.9");
                 install.Start();
 
-                Assert.True(Install.Until(() => File.Exists(install.In("fresh.exe.ran"))), install.Log);
+                Assert.True(install.Ran("fresh.exe"), install.Log);
                 Assert.Contains("downloaded stale.exe", install.Log);
                 Assert.Contains("downloaded blank.exe", install.Log);
                 Assert.DoesNotContain("downloaded fresh.exe", install.Log);
@@ -60,7 +60,7 @@ namespace tests
                 install.List("sidekick.exe", "0.0.0.0");
                 install.Start();
 
-                Assert.True(Install.Until(() => File.Exists(install.In("sidekick.exe.ran"))), install.Log);
+                Assert.True(install.Ran("sidekick.exe"), install.Log);
             }
         }
 
@@ -73,7 +73,7 @@ namespace tests
                 install.List("lacking.exe", "1.0.0.9", "after.exe", "1.0.0.9");
                 install.Start();
 
-                Assert.True(Install.Until(() => File.Exists(install.In("after.exe.ran"))), install.Log);
+                Assert.True(install.Ran("after.exe"), install.Log);
                 Assert.Contains("valrovan-watch:Error Downloading [lacking.exe]", install.Log);
                 Assert.Contains("file-watch Error", install.Log);
             }
