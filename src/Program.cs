@@ -134,7 +134,7 @@ namespace ralvidex
                                             psi.WorkingDirectory = mainFolder;
                                             var proc = Process.Start(psi);
                                         }
-                                        else if (ProcessRunTime(file.file.Replace(".exe", ""), 4 * 60) == 0)
+                                        else if (IsProcessOpen(file.file.Replace(".exe", "")) && ProcessRunTime(file.file.Replace(".exe", ""), 4 * 60) == 0)
                                         {
                                             // if a normal process stopped then restart it
                                             g.WriteLog(file.file + " stopped after long 4 hours and restarted");
@@ -227,27 +227,29 @@ namespace ralvidex
 
 
                 // grab the proxy server from the .exe.config file
-                WebClient myWebClient = new WebClient();
-                Uri u = new Uri("http://portal.example");
-                Uri p = myWebClient.Proxy.GetProxy(u);
-
-                if (p.Host != "portal.example")
+                using (WebClient myWebClient = new WebClient())
                 {
-                    myWebClient.Proxy = new WebProxy(p, true);
-                    myWebClient.Proxy.Credentials = CredentialCache.DefaultCredentials;
-                }
+                    Uri u = new Uri("http://portal.example");
+                    Uri p = myWebClient.Proxy.GetProxy(u);
 
-                // create a good filename - assume that all the files are http:....exe.txt
-                if (System.IO.File.Exists(mainFolder + @"\" + filename))
-                    System.IO.File.Delete(mainFolder + @"\" + filename);
+                    if (p.Host != "portal.example")
+                    {
+                        myWebClient.Proxy = new WebProxy(p, true);
+                        myWebClient.Proxy.Credentials = CredentialCache.DefaultCredentials;
+                    }
 
-                var url = filename;
+                    // create a good filename - assume that all the files are http:....exe.txt
+                    if (System.IO.File.Exists(mainFolder + @"\" + filename))
+                        System.IO.File.Delete(mainFolder + @"\" + filename);
+
+                    var url = filename;
                 
-                if (url.EndsWith("exe"))
-                    url = filename.Replace("exe", "txt");
+                    if (url.EndsWith("exe"))
+                        url = filename.Substring(0, filename.Length - 3) + "txt";
 
-                // download the file to the current directory
-                myWebClient.DownloadFile("http://" + myInternalFile + "/services/download.php?download_file=" + url, mainFolder + @"\" + filename);
+                    // download the file to the current directory
+                    myWebClient.DownloadFile("http://" + myInternalFile + "/services/download.php?download_file=" + url, mainFolder + @"\" + filename);
+                }
                 g.WriteLog("valrovan-watch: downloaded " + filename);
 
 
@@ -273,7 +275,7 @@ namespace ralvidex
             {
                 try
                 {
-                    if (clsProcess.MainModule.FileName.ToLower().Contains(name.ToLower()))
+                    if (Path.GetFileNameWithoutExtension(clsProcess.MainModule.FileName).ToLower() == name.ToLower())
                     {
 
                         return true;
@@ -296,7 +298,7 @@ namespace ralvidex
             {
                 try
                 {
-                    if (clsProcess.MainModule.FileName.Contains(name))
+                    if (Path.GetFileNameWithoutExtension(clsProcess.MainModule.FileName) == name)
                     {
                         try
                         {

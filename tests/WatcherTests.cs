@@ -51,16 +51,20 @@ namespace tests
         }
 
         [Fact]
-        public void APresentHelperWithNoFileVersionIsStarted()
+        public void APresentHelperWithNoFileVersionIsStartedButAProgramNotAlwaysRunIsNot()
         {
             using (var install = new Install())
             {
                 File.WriteAllText(install.In("sidekick.exe"), "#!/bin/sh\ntouch sidekick.exe.ran\n");
                 Process.Start("chmod", "+x " + install.In("sidekick.exe")).WaitForExit();
-                install.List("sidekick.exe", "0.0.0.0");
+                File.Copy(Install.Program, install.In("quiet.exe"));
+                File.WriteAllText(Path.Combine(install.Served, "version.json"), "{\"files\":[{\"file\":\"quiet.exe\",\"version\":\"1.0.0.9\",\"alwaysRun\":\"false\"},"
+                    + "{\"file\":\"sidekick.exe\",\"version\":\"0.0.0.0\",\"alwaysRun\":\"true\"}]}");
                 install.Start();
 
                 Assert.True(install.Ran("sidekick.exe"), install.Log);
+                Assert.DoesNotContain("quiet.exe", install.Log);
+                Assert.False(File.Exists(install.In("quiet.exe.ran")));
             }
         }
 
