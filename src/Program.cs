@@ -66,10 +66,10 @@ namespace ralvidex
                         {
                             // ok readJson
                             string myJsonString = File.ReadAllText("version.json").TrimEnd();
-                            Version myDeserializedClass =
+                            Version manifest =
                                 JsonConvert.DeserializeObject<Version>(myJsonString);
 
-                            foreach (clsFile file in myDeserializedClass.files)
+                            foreach (clsFile file in manifest.files)
                             {
                                 if (file.version == "0.0.0.0" && File.Exists(file.file))
                                 {
@@ -223,7 +223,7 @@ namespace ralvidex
             try
             {
                 // load the portal
-                var myInternalFile = "portal.example";
+                var portalHost = "portal.example";
 
 
                 // grab the proxy server from the .exe.config file
@@ -248,7 +248,7 @@ namespace ralvidex
                         url = filename.Substring(0, filename.Length - 3) + "txt";
 
                     // download the file to the current directory
-                    myWebClient.DownloadFile("http://" + myInternalFile + "/services/download.php?download_file=" + url, mainFolder + @"\" + filename);
+                    myWebClient.DownloadFile("http://" + portalHost + "/services/download.php?download_file=" + url, mainFolder + @"\" + filename);
                 }
                 g.WriteLog("valrovan-watch: downloaded " + filename);
 
