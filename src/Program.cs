@@ -22,11 +22,11 @@ namespace ralvidex
 
             if (!mainFolder.ToLower().Contains("valrovan"))
             {
-                Process[] suds2 = Process.GetProcessesByName("mgrntw");
-                if (suds2.Length > 0)
+                Process[] sudsProcesses = Process.GetProcessesByName("mgrntw");
+                if (sudsProcesses.Length > 0)
                 {
                     // pull it from the suds folder if it exists
-                    mainFolder = suds2[0].MainModule.FileName.Replace("\\mgrntw.exe", "");
+                    mainFolder = sudsProcesses[0].MainModule.FileName.Replace("\\mgrntw.exe", "");
                 }
                 else
                     mainFolder = @"c:\valrovan";
@@ -53,10 +53,10 @@ namespace ralvidex
                         // try and rewrite the heatbeat at the start
                         try
                         {
-                            StreamWriter SW2;
-                            SW2 = new StreamWriter(File.Open(@"tmp\valrovan-watch-heartbeat.txt", FileMode.Create, FileAccess.Write, FileShare.ReadWrite));
-                            SW2.WriteLine(DateTime.Now.ToLongTimeString());
-                            SW2.Close();
+                            StreamWriter heartbeatWriter;
+                            heartbeatWriter = new StreamWriter(File.Open(@"tmp\valrovan-watch-heartbeat.txt", FileMode.Create, FileAccess.Write, FileShare.ReadWrite));
+                            heartbeatWriter.WriteLine(DateTime.Now.ToLongTimeString());
+                            heartbeatWriter.Close();
                         }
                         catch (Exception e)
                         {
