@@ -16,8 +16,6 @@ namespace ralvidex
         static void Main(string[] args)
         {
 
-            Process currentProcess = Process.GetCurrentProcess();
-
             mainFolder = Library.G.getExecutablePath();
 
             if (!mainFolder.ToLower().Contains("valrovan"))
@@ -82,7 +80,7 @@ namespace ralvidex
                                             g.WriteLog(file.file + " starting");
                                             ProcessStartInfo psi = new ProcessStartInfo(file.file);
                                             psi.WorkingDirectory = mainFolder;
-                                            var proc = Process.Start(psi);
+                                            Process.Start(psi);
                                         }
                                     }
 
@@ -132,7 +130,7 @@ namespace ralvidex
                                             g.WriteLog(file.file + " starting");
                                             ProcessStartInfo psi = new ProcessStartInfo(file.file);
                                             psi.WorkingDirectory = mainFolder;
-                                            var proc = Process.Start(psi);
+                                            Process.Start(psi);
                                         }
                                         else if (IsProcessOpen(file.file.Replace(".exe", "")) && ProcessRunTime(file.file.Replace(".exe", ""), 4 * 60) == 0)
                                         {
@@ -140,7 +138,7 @@ namespace ralvidex
                                             g.WriteLog(file.file + " stopped after long 4 hours and restarted");
                                             ProcessStartInfo psi = new ProcessStartInfo(file.file);
                                             psi.WorkingDirectory = mainFolder;
-                                            var proc = Process.Start(psi);
+                                            Process.Start(psi);
                                         }
 
                                     }
